@@ -9,6 +9,7 @@ using Spectre.Console.Cli;
 using System.ComponentModel;
 using System.IO.Compression;
 using System.Net;
+using StringExtensions = BranoNor.Core.Shared.Util.StringExtensions;
 
 namespace BranoNor.IntegrationAgent.Console.Commands
 {
@@ -19,7 +20,7 @@ namespace BranoNor.IntegrationAgent.Console.Commands
     /// </summary>
     public class IntegrarCommand : AsyncCommand<IntegrarCommandSettings>
     {
-        private readonly string _baseUrl = "https://api.integration-portal.example";
+        private readonly string _baseUrl = Environment.GetEnvironmentVariable("BRANONOR_API_URL") ?? "https://api.integration-portal.example";
         private string _ticket;
         private CompanyDto _company;
 

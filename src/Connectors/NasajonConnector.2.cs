@@ -176,8 +176,8 @@ WHERE ((debito_anterior - credito_anterior) + (debito_atual - credito_atual)) <>
 
                             var sheetQuery = _sheetQuery;
                             sheetQuery = sheetQuery.Replace("{idEmpresa}", empresa);
-                            sheetQuery = sheetQuery.Replace("{startDate}", input.From.ToString("yyyy-MM-dd"));
-                            sheetQuery = sheetQuery.Replace("{endDate}", input.To.ToString("yyyy-MM-dd"));
+                            sheetQuery = sheetQuery.Replace("{startDate}", referer.ToString("yyyy-MM-dd"));
+                            sheetQuery = sheetQuery.Replace("{endDate}", referer.AddMonths(1).AddDays(-1).ToString("yyyy-MM-dd"));
                             sheetQuery = sheetQuery.Replace("{year}", input.From.Year.ToString());
 
                             // Buffered query with a 180-second command timeout, since the balance

@@ -1,7 +1,6 @@
 using BranoNor.IntegrationAgent.Console.Connectors.Base;
 using BranoNor.IntegrationAgent.Console.Connectors.Dto;
 using BranoNor.IntegrationAgent.Console.Dto;
-using BranoNor.IntegrationAgent.Console.Integrations.Contabilidade.Onvio.Integrations;
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
