@@ -23,7 +23,7 @@ apt_install() {
 if ! up 10000; then
   [ -x .run/azurite/node_modules/.bin/azurite-blob ] || npm install --prefix .run/azurite azurite@3.37.0 --no-audit --no-fund --silent
   nohup .run/azurite/node_modules/.bin/azurite-blob --blobHost 127.0.0.1 --blobPort 10000 --location "$RUN/azurite" \
-    --skipApiVersionCheck --silent > "$RUN/azurite.log" 2>&1 &
+    --skipApiVersionCheck --silent < /dev/null > "$RUN/azurite.log" 2>&1 &
   wait_port 10000
 fi
 
@@ -47,7 +47,7 @@ done
 command -v isql-fb >/dev/null || apt_install firebird3.0-server firebird3.0-utils
 if ! up 3050; then
   install -d -o firebird -g firebird /run/firebird3.0
-  su firebird -s /bin/sh -c "/usr/sbin/fbguard -daemon -forever"
+  su firebird -s /bin/sh -c "/usr/sbin/fbguard -daemon -forever" < /dev/null > /dev/null 2>&1
   wait_port 3050
 fi
 FDB=/var/lib/firebird/3.0/data/questor.fdb
@@ -59,7 +59,7 @@ rm -f $FDB
 # The platform's API.
 if ! up 5080; then
   dotnet build Platform -c Release -v q -nologo >/dev/null
-  (cd Platform && nohup dotnet bin/Release/net10.0/Platform.dll > "$RUN/platform.log" 2>&1 &)
+  (cd Platform && exec dotnet bin/Release/net10.0/Platform.dll) < /dev/null > "$RUN/platform.log" 2>&1 &
   wait_port 5080
 fi
 echo "stand-ins ready"

@@ -57,9 +57,11 @@ public class QuestorConnectorTests
         var branch = Integrate("4", QuestorPostgres, "--code-subsidiary", "2");
 
         Assert.DoesNotContain(headOffice.Entries, a => a.Description.Contains("NF 11"));
-        Assert.Equal((1000m, 600m), (headOffice.One("5", "2024-01", "DEPOSITO BANCARIO").PreviousBalance, headOffice.One("5", "2024-01", "DEPOSITO BANCARIO").CurrentBalance));
+        var deposit = headOffice.One("5", "2024-01", "DEPOSITO BANCARIO");
+        Assert.Equal((1000m, 600m), (deposit.PreviousBalance, deposit.CurrentBalance));
         Assert.All(branch.Entries.Where(a => a.Description != "-"), a => Assert.Equal("VENDA A VISTA NF 11", a.Description));
-        Assert.Equal((0m, 200m), (branch.One("5", "2024-01", "VENDA A VISTA NF 11").PreviousBalance, branch.One("5", "2024-01", "VENDA A VISTA NF 11").CurrentBalance));
+        var sale = branch.One("5", "2024-01", "VENDA A VISTA NF 11");
+        Assert.Equal((0m, 200m), (sale.PreviousBalance, sale.CurrentBalance));
     }
 
     [Fact]
