@@ -50,6 +50,14 @@ public class IntegrarCommandTests
     }
 
     [Fact]
+    public void Notify_answered_without_a_true_result_fails_the_run()
+    {
+        var run = Integrate(5, "integrar", "66.777.888/0001-99", "x", "2024-01-01", "2024-01-31", "0", Office, Token);
+
+        Assert.NotEqual(0, run.ExitCode);
+    }
+
+    [Fact]
     public void Company_without_account_plan_is_refused_and_reported_as_GetLedger()
     {
         var run = Integrate(4, "integrar", "55.666.777/0001-88", "x", "2024-01-01", "2024-01-31", "0", Office, Token);

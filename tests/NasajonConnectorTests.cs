@@ -32,9 +32,12 @@ public class NasajonConnectorTests
     {
         // Aluguel's February posting has cost center 01, its March posting none: merged, March
         // closes at 600; per center, the entry takes the center's row, which closes at 300.
-        var rent = Integrate("--usar-centro-de-custo").One("40", "2024-03", "Aluguel de marco");
+        var run = Integrate("--usar-centro-de-custo");
+        var rent = run.One("40", "2024-03", "Aluguel de marco");
 
         Assert.Equal((300m, 300m), (rent.PreviousBalance, rent.CurrentBalance));
+        // Vendas closes March with a credit balance.
+        Assert.Equal(0, run.One("30", "2024-03", "-").DebitOrCredit);
     }
 
     [Fact]

@@ -32,10 +32,13 @@ public class QuestorConnectorTests
     [Fact]
     public void Vendor_1_falls_back_to_PostgreSQL_when_the_server_is_no_Firebird() => AssertSample(Integrate("1", QuestorPostgres));
 
-    [Fact]
-    public void Cost_center_option_queries_each_center_for_its_share()
+    // Vendor 1 on PostgreSQL takes the fallback.
+    [Theory]
+    [InlineData("4")]
+    [InlineData("1")]
+    public void Cost_center_option_queries_each_center_for_its_share(string vendor)
     {
-        var run = Integrate("4", QuestorPostgres, "--usar-centro-de-custo");
+        var run = Integrate(vendor, QuestorPostgres, "--usar-centro-de-custo");
 
         Assert.Equal(0, run.ExitCode);
         Assert.Equal([("10", 180m, 180m), ("20", 120m, 120m)], run.Entries.Select(a => (a.ExpenseCenter, a.Value, a.CurrentBalance)).Order());
@@ -64,10 +67,12 @@ public class QuestorConnectorTests
         Assert.Equal((0m, 200m), (sale.PreviousBalance, sale.CurrentBalance));
     }
 
-    [Fact]
-    public void Code_company_wins_over_the_CNPJ()
+    [Theory]
+    [InlineData("4")]
+    [InlineData("1")]
+    public void Code_company_wins_over_the_CNPJ(string vendor)
     {
-        var run = Integrate("4", QuestorPostgres, "--code-company", "2");
+        var run = Integrate(vendor, QuestorPostgres, "--code-company", "2");
 
         Assert.Equal("RECEITA DE SERVICOS", run.One("30", "2024-01", "VENDA A VISTA NF 1").AccountDescription);
     }

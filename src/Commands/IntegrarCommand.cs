@@ -71,7 +71,7 @@ namespace BranoNor.IntegrationAgent.Console.Commands
             try
             {
                 // Without AllowAnyHttpStatus, a 401 throws FlurlHttpException and is mapped to the
-                // first-access message.
+                // first-access message; any other failure is rethrown as it is.
                 companyList = await (_baseUrl + "/api/services/app/company/GetAllCompaniesListIntegrator")
                         .WithOAuthBearerToken(_ticket)
                         .PostJsonAsync(new { })
@@ -83,6 +83,7 @@ namespace BranoNor.IntegrationAgent.Console.Commands
                 {
                     throw new Exception("Não foi possível realizar o login. \nSe estiver acessando sua conta pela primeira vez, faça o login no portal da BranoNor.");
                 }
+                throw;
             }
             // Both sides pass through CleanCNPJ before comparing; if several companies match, the
             // first one wins.
@@ -188,21 +189,27 @@ namespace BranoNor.IntegrationAgent.Console.Commands
                     {
                         // The fallback to the Postgres connector is matched on message text and
                         // only for Questor, so a change in the driver's wording stops it from
-                        // triggering.
+                        // triggering. It repeats the calls above, one per cost center when asked.
                         if (ex.Message.Contains("Error writing data to the connection") && settings.Vendor == ESystemVendor.Questor)
                         {
                             connector = new Connectors.QuestorPostgreeConnector();
-                            data = await connector.GetLedgerFromCompany(new GetLedgerDto()
-                            {
-                                Cnpj = settings.Cnpj,
-                                ConnectionString = settings.ConnectionString,
-                                ConsiderClosingEntries = settings.ConsiderClosingEntries,
-                                FilterBySubsidiary = settings.FilterBySubsidiary,
-                                From = from,
-                                To = to,
-                                UseCostCenter = settings.UseCostCenter,
-                                Worker = task
-                            });
+                            var costCenters = settings.UseCostCenter == true ? connector.GetCostCenters(settings.Cnpj, settings.ConnectionString) : new List<string> { null };
+                            data = new List<LedgerDto>();
+                            foreach (var costCenterId in costCenters)
+                                data.AddRange(await connector.GetLedgerFromCompany(new GetLedgerDto()
+                                {
+                                    Cnpj = settings.Cnpj,
+                                    ConnectionString = settings.ConnectionString,
+                                    ConsiderClosingEntries = settings.ConsiderClosingEntries,
+                                    FilterBySubsidiary = settings.FilterBySubsidiary,
+                                    From = from,
+                                    To = to,
+                                    CostCenterId = costCenterId,
+                                    UseCostCenter = settings.UseCostCenter,
+                                    Worker = task,
+                                    CodeCompany = settings.CodeCompany,
+                                    CodeSubsidiary = settings.CodeSubsidiary
+                                }));
                         }
                         else
                             throw;
@@ -305,6 +312,8 @@ namespace BranoNor.IntegrationAgent.Console.Commands
                     .WithTimeout(1000)
                     .PostJsonAsync(new { Id = $"integration/{integrationFileGuid}" })
                     .ReceiveJson<AjaxResponse<string>>();
+                    if (!azureResponse.Success)
+                        throw new Exception($"Erro ao enviar dados para BranoNor {_company.CNPJ} - {_company.Name}:" + azureResponse.Error.Message);
 
                     // No credential is passed, so any authorization has to be carried in the URI
                     // returned above.
@@ -358,9 +367,9 @@ namespace BranoNor.IntegrationAgent.Console.Commands
                         File.Delete(filePath2);
                 }
             });
-            // Failures propagate as exceptions rather than as an exit code, so 0 means the whole
-            // pipeline finished.
-            return 0;
+            // Failures propagate as exceptions; a notify call that reports Success without a true
+            // Result ends with exit code 1, so 0 means the whole pipeline finished.
+            return resultStatus ? 0 : 1;
         }
     }
 

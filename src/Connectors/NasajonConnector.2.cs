@@ -233,8 +233,9 @@ WHERE ((debito_anterior - credito_anterior) + (debito_atual - credito_atual)) <>
 
                                 balanceSheetTemporary.Add(balanceSheetDto);
                             }
+                            // A closing balance of zero or more is marked Debit, as merged rows are.
                             balanceSheetTemporary.ForEach((a) => {
-                                if (a.PreviousValue + a.Debit - a.Credit == a.CurrentValue)
+                                if (a.CurrentValue >= 0)
                                 {
                                     a.DebitOrCredit = EBankAccountingClassification.Debit;
                                 }

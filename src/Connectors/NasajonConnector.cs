@@ -112,7 +112,7 @@ WHERE ((debito_anterior - credito_anterior) + (debito_atual - credito_atual)) <>
             }
             
             // QueryFirst throws when no company's raizcnpj || ordemcnpj matches the cleaned CNPJ.
-            var empresa = connection.QueryFirst("SELECT empresa FROM ns.empresas WHERE raizcnpj || ordemcnpj = @cnpj", new { cnpj = connectionString.CleanCNPJ() })?.EMPRESA.ToString();
+            var empresa = connection.QueryFirst("SELECT empresa FROM ns.empresas WHERE raizcnpj || ordemcnpj = @cnpj", new { cnpj = connectionString.CleanCNPJ() })?.empresa.ToString();
             var query = _ledgerQuery;
 
             // Moves To to the last day of its month so BETWEEN covers the whole month; a To of 10
@@ -136,17 +136,17 @@ WHERE ((debito_anterior - credito_anterior) + (debito_atual - credito_atual)) <>
             foreach (var row in itens)
             {
                 // Any natureza other than "c" is treated as a debit.
-                string nat = row.NATUREZA.ToString().ToLower();
+                string nat = row.natureza.ToString().ToLower();
 
                 ledgers.Add(new LedgerDto
                 {
-                    Account = row.CONTA_CLASSIFICACAO.ToString(),
-                    AccountNumber = row.CONTA_CODIGO.ToString(),
-                    AccountDescription = row.CONTA_NOME,
-                    Value = row.VALOR,
-                    Date = row.DATA,
+                    Account = row.conta_classificacao?.ToString(),
+                    AccountNumber = row.conta_codigo.ToString(),
+                    AccountDescription = row.conta_nome,
+                    Value = row.valor,
+                    Date = row.data,
                     DebitOrCredit = nat == "c" ? EBankAccountingClassification.Credit : EBankAccountingClassification.Debit,
-                    Description = row.HISTORICO
+                    Description = row.historico
                 });
             }
             
@@ -165,12 +165,13 @@ WHERE ((debito_anterior - credito_anterior) + (debito_atual - credito_atual)) <>
                 input.ReportProgress(positionProgress, $"Processando Balancete {i + 1}/{totalChunks + 1}.");
                 positionProgress += progress;
                 
-                // Keeps From's day, so every sheet row of month i carries the same Date.
+                // Keeps From's day, so every sheet row of month i carries the same Date; the query
+                // covers that month alone.
                 var fromBalanceSheet = input.From.AddMonths(i);
 
                 query = _sheetQuery.Replace("{idEmpresa}", empresa)
-                    .Replace("{startDate}", input.From.ToString("yyyy-MM-dd"))
-                    .Replace("{endDate}", input.To.ToString("yyyy-MM-dd"))
+                    .Replace("{startDate}", fromBalanceSheet.ToString("yyyy-MM-dd"))
+                    .Replace("{endDate}", fromBalanceSheet.AddMonths(1).AddDays(-1).ToString("yyyy-MM-dd"))
                     .Replace("{year}", input.From.Year.ToString());
 
                 var table = connection.Query(query).ToList();
@@ -178,9 +179,8 @@ WHERE ((debito_anterior - credito_anterior) + (debito_atual - credito_atual)) <>
 
                 foreach (var row in table)
                 {
-                    if (!(row.DEBITOANTERIOR != null || row.SALDOINICIALCREDITO != null ||
-                          row.SALDOINICIALDEBITO != null || row.CREDITOANTERIOR != null ||
-                          row.DEBITO != null || row.CREDITO != null))
+                    if (!(row.debito_anterior != null || row.credito_anterior != null ||
+                          row.debito_atual != null || row.credito_atual != null))
                     {
                         continue;
                     }
@@ -188,33 +188,33 @@ WHERE ((debito_anterior - credito_anterior) + (debito_atual - credito_atual)) <>
                     // Opening balance is opening debit minus opening credit, with null read as
                     // zero.
                     decimal previous = 0;
-                    if (row.DEBITO_ANTERIOR != null)
+                    if (row.debito_anterior != null)
                     {
-                        previous = row.DEBITO_ANTERIOR;
+                        previous = row.debito_anterior;
                     }
 
-                    if (row.CREDITO_ANTERIOR != null)
+                    if (row.credito_anterior != null)
                     {
-                        previous = previous - row.CREDITO_ANTERIOR;
+                        previous = previous - row.credito_anterior;
                     }
 
                     decimal debit = 0;
-                    if (row.DEBITO_ATUAL != null)
+                    if (row.debito_atual != null)
                     {
-                        debit = row.DEBITO_ATUAL;
+                        debit = row.debito_atual;
                     }
 
                     decimal credit = 0;
-                    if (row.CREDITO_ATUAL != null)
+                    if (row.credito_atual != null)
                     {
-                        credit = row.CREDITO_ATUAL;
+                        credit = row.credito_atual;
                     }
 
                     var sheet = new BalanceSheetDto
                     {
-                        NumberAccount = row.CONTA_CODIGO.ToString(),
-                        Account = row.CONTA_CLASSIFICACAO,
-                        AccountDescription = row.NOME,
+                        NumberAccount = row.conta_codigo.ToString(),
+                        Account = row.conta_classificacao?.ToString(),
+                        AccountDescription = row.nome,
                         Date = fromBalanceSheet,
                         PreviousValue = previous,
                         Debit = debit,
@@ -227,9 +227,10 @@ WHERE ((debito_anterior - credito_anterior) + (debito_atual - credito_atual)) <>
                     temp.Add(sheet);
                 }
 
+                // A closing balance of zero or more is marked Debit.
                 temp.ForEach(a =>
                 {
-                    if (a.PreviousValue + a.Debit - a.Credit == a.CurrentValue)
+                    if (a.CurrentValue >= 0)
                     {
                         a.DebitOrCredit = EBankAccountingClassification.Debit;
                     }
@@ -266,14 +267,14 @@ WHERE ((debito_anterior - credito_anterior) + (debito_atual - credito_atual)) <>
 
                 foreach (var led in currentLedger)
                 {
-                    // Every account with a posting this month is expected to have a sheet row; a
-                    // missing row ends in a NullReferenceException.
+                    // An account with no sheet row this month (its balance nets to zero) gets zero
+                    // balances.
                     led.CurrentBalance = currentBalanceSheet.FirstOrDefault(a => a.NumberAccount == led.AccountNumber)
-                        .CurrentValue;
+                        ?.CurrentValue ?? 0;
                     
                     led.PreviousBalance = currentBalanceSheet
                         .FirstOrDefault(a => a.NumberAccount == led.AccountNumber)
-                        .PreviousValue;
+                        ?.PreviousValue ?? 0;
                 }
 
                 foreach (var account in diff)
@@ -310,7 +311,7 @@ WHERE ((debito_anterior - credito_anterior) + (debito_atual - credito_atual)) <>
                 
                 foreach (var acc in accToVerify)
                 {
-                    var lastLaunch = currentLedger.OrderBy(a => a.Date).LastOrDefault(a => a.Account == acc);
+                    var lastLaunch = currentLedger.OrderBy(a => a.Date).LastOrDefault(a => a.AccountNumber == acc);
 
                     if (lastLaunch == null)
                     {
@@ -322,7 +323,7 @@ WHERE ((debito_anterior - credito_anterior) + (debito_atual - credito_atual)) <>
                             a.Date.Month == input.From.AddMonths(i).Month &&
                             a.Date.Year == input.From.AddMonths(i).Year)
                         .OrderBy(a => a.Date)
-                        .FirstOrDefault(a => a.Account == lastLaunch.Account);
+                        .FirstOrDefault(a => a.NumberAccount == lastLaunch.AccountNumber);
                     
                     if (balance == null)
                     {

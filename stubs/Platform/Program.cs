@@ -58,6 +58,9 @@ app.MapPost("/api/services/app/connector/IntegrationInsertAzureCompressed", asyn
         return Results.Unauthorized();
     if (!office.Companies.Any(a => a.Id == input.CompanyId))
         return Fail(1002, $"Empresa {input.CompanyId} não pertence ao escritório.", 400);
+    // An inactive company's call is answered, but nothing is integrated.
+    if (office.Companies.Any(a => a.Id == input.CompanyId && !a.Active))
+        return Results.Json(new { success = true, result = false });
     var blob = container.GetBlobClient($"integration/{input.Guid}");
     if (!(await blob.ExistsAsync()).Value)
         return Fail(1003, $"Arquivo integration/{input.Guid} não encontrado.", 404);
@@ -89,7 +92,7 @@ app.Run();
 
 record Data(List<Office> Offices);
 record Office(string Token, string Cnpj, List<Company> Companies);
-record Company(long Id, string CNPJ, string Name, AccountPlan AccountingAccountPlan);
+record Company(long Id, string CNPJ, string Name, AccountPlan AccountingAccountPlan, bool Active = true);
 record AccountPlan(int NumberOfDigitsAnalyticalAccount);
 record TokenInput(string Token, string CNPJMaster, string Cnpj);
 record BlobKeyInput(string Id);
