@@ -116,7 +116,7 @@ namespace BranoNor.IntegrationAgent.Console.Commands
 
             var resultStatus = true;
             string filePath = "";
-            string filePath2 = "";
+            string compressedFilePath = "";
             // This is checked before sign-in, so invalid ranges make no network call.
             if (settings.From > settings.To)
                 throw new Exception("Data de ínicio da integração deve ser maior que a data de fim.");
@@ -148,8 +148,8 @@ namespace BranoNor.IntegrationAgent.Console.Commands
                         // empty.
                         if (settings.UseCostCenter == true && (settings.Vendor == ESystemVendor.Questor || settings.Vendor == ESystemVendor.QuestorPostgree))
                         {
-                            var auxDataList = connector.GetCostCenters(settings.Cnpj, settings.ConnectionString);
-                            foreach (var costCenterId in auxDataList)
+                            var costCenters = connector.GetCostCenters(settings.Cnpj, settings.ConnectionString);
+                            foreach (var costCenterId in costCenters)
                             {
                                 var result = await connector.GetLedgerFromCompany(new GetLedgerDto()
                                 {
@@ -273,10 +273,9 @@ namespace BranoNor.IntegrationAgent.Console.Commands
 
                     // Random names keep concurrent runs from colliding. The finally block deletes
                     // both files whether or not the run succeeds.
-                    filePath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "BranoNor", "Temp", Guid.NewGuid().ToString());
+                    filePath = Path.Combine(tempDirectory, Guid.NewGuid().ToString());
                     //Atribui o segundo caminho para o arquivo (Compactado)
-                    filePath2 = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "BranoNor", "Temp",
-                        Guid.NewGuid().ToString());
+                    compressedFilePath = Path.Combine(tempDirectory, Guid.NewGuid().ToString());
 
                     // The writer is disposed before the file is reopened, so all JSON is flushed
                     // before compression.
@@ -289,7 +288,7 @@ namespace BranoNor.IntegrationAgent.Console.Commands
                     //Chama o Gzip
                     using (StreamReader originalFileStream = File.OpenText(filePath))
                     {
-                        using (FileStream compressedFileStream = File.Create(filePath2))
+                        using (FileStream compressedFileStream = File.Create(compressedFilePath))
                         {
                             // The GZipStream is disposed before its FileStream, so the gzip
                             // trailer is written before the file closes.
@@ -305,7 +304,7 @@ namespace BranoNor.IntegrationAgent.Console.Commands
                     // This guid names the blob "integration/{guid}" and is sent again in the
                     // notify call, so both must use the same value.
                     Guid integrationFileGuid = Guid.NewGuid();
-                    var azureKey = _baseUrl + $"/api/services/app/connector/GenerateAzureBlobKey";
+                    var azureKey = _baseUrl + "/api/services/app/connector/GenerateAzureBlobKey";
 
                     var azureResponse = await azureKey.WithOAuthBearerToken(_ticket)
                     .AllowAnyHttpStatus()
@@ -326,7 +325,7 @@ namespace BranoNor.IntegrationAgent.Console.Commands
                     {
                         cts.CancelAfter(timeOut);
 
-                        await blobClient.UploadAsync(filePath2, overwrite: true, cts.Token);
+                        await blobClient.UploadAsync(compressedFilePath, overwrite: true, cts.Token);
 
                     }
                     task.Value = 80;
@@ -363,8 +362,8 @@ namespace BranoNor.IntegrationAgent.Console.Commands
                 {
                     if (File.Exists(filePath))
                         File.Delete(filePath);
-                    if (File.Exists(filePath2))
-                        File.Delete(filePath2);
+                    if (File.Exists(compressedFilePath))
+                        File.Delete(compressedFilePath);
                 }
             });
             // Failures propagate as exceptions; a notify call that reports Success without a true

@@ -100,7 +100,7 @@ WHERE ((debito_anterior - credito_anterior) + (debito_atual - credito_atual)) <>
         var error = string.Empty;
 
         // Strips the CNPJ mask, e.g. "12.345.678/0001-90" becomes "12345678000190".
-        var connectionString = input.Cnpj.Replace("/", "").Replace(".", "").Replace("-", "");
+        var cnpj = input.Cnpj.Replace("/", "").Replace(".", "").Replace("-", "");
         
         input.ReportProgress(5, "Conectando ao Banco de dados");
         
@@ -112,7 +112,7 @@ WHERE ((debito_anterior - credito_anterior) + (debito_atual - credito_atual)) <>
             }
             
             // QueryFirst throws when no company's raizcnpj || ordemcnpj matches the cleaned CNPJ.
-            var empresa = connection.QueryFirst("SELECT empresa FROM ns.empresas WHERE raizcnpj || ordemcnpj = @cnpj", new { cnpj = connectionString.CleanCNPJ() })?.empresa.ToString();
+            var empresa = connection.QueryFirst("SELECT empresa FROM ns.empresas WHERE raizcnpj || ordemcnpj = @cnpj", new { cnpj = cnpj.CleanCNPJ() })?.empresa.ToString();
             var query = _ledgerQuery;
 
             // Moves To to the last day of its month so BETWEEN covers the whole month; a To of 10

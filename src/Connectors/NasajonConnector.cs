@@ -136,7 +136,7 @@ WHERE ((debito_anterior - credito_anterior) + (debito_atual - credito_atual)) <>
                     query = query.Replace("{year}", input.From.Year.ToString());
                     using (var reader = connection.QueryMultiple(query))
                     {
-                        input.ReportProgress(20, $"Lendo lançamentos do razão.");
+                        input.ReportProgress(20, "Lendo lançamentos do razão.");
                         var register = new List<LedgerDto>();
                         var lancamentos = reader.Read<dynamic>().ToList();
                         foreach (var lancamento in lancamentos)
@@ -160,15 +160,15 @@ WHERE ((debito_anterior - credito_anterior) + (debito_atual - credito_atual)) <>
 
                         // Month difference between From and To, ignoring days. January to March
                         // gives 2, and the loop below runs 3 times because it is inclusive.
-                        var countMonthBeetwenDates = Math.Abs((input.From.Year - input.To.Year) * 12 + input.From.Month - input.To.Month);
+                        var countMonthsBetweenDates = Math.Abs((input.From.Year - input.To.Year) * 12 + input.From.Month - input.To.Month);
                         // Spreads 50 progress points over the months with integer division. For
                         // example, 2 months gives 25 per month, and 0 months gives one step of 50.
-                        var valueSerAddInterval = countMonthBeetwenDates == 0 ? 50 : 50 / countMonthBeetwenDates;
+                        var progressPerMonth = countMonthsBetweenDates == 0 ? 50 : 50 / countMonthsBetweenDates;
                         var progressBySheet = 20;
-                        for (var i = 0; i <= countMonthBeetwenDates; i++)
+                        for (var i = 0; i <= countMonthsBetweenDates; i++)
                         {
-                            input.ReportProgress(progressBySheet, $"Processando Balancete {i + 1}/{countMonthBeetwenDates + 1}.");
-                            progressBySheet += valueSerAddInterval;
+                            input.ReportProgress(progressBySheet, $"Processando Balancete {i + 1}/{countMonthsBetweenDates + 1}.");
+                            progressBySheet += progressPerMonth;
 
                             // Every balance row from this pass is stamped with this month, which
                             // keeps From's day of month.
@@ -247,7 +247,7 @@ WHERE ((debito_anterior - credito_anterior) + (debito_atual - credito_atual)) <>
                             sheets.AddRange(balanceSheetTemporary);
                         }
 
-                        input.ReportProgress(70, $"enviado para hub");
+                        input.ReportProgress(70, "enviado para hub");
 
                         // Without cost centers, rows are merged into one per account number,
                         // classification, month and description, and the amounts are summed. A
@@ -305,13 +305,13 @@ WHERE ((debito_anterior - credito_anterior) + (debito_atual - credito_atual)) <>
                             // Each entry takes the balances of the first sheet row for its account
                             // in the month. With cost centers kept, other rows for the same
                             // account are not used.
-                            foreach (var register2 in ofMonth)
+                            foreach (var entry in ofMonth)
                             {
-                                var sheet = sheetOfMonth.FirstOrDefault(a => a.NumberAccount == register2.AccountNumber);
+                                var sheet = sheetOfMonth.FirstOrDefault(a => a.NumberAccount == entry.AccountNumber);
                                 if (sheet != null)
                                 {
-                                    register2.CurrentBalance = sheet.CurrentValue;
-                                    register2.PreviousBalance = sheet.PreviousValue;
+                                    entry.CurrentBalance = sheet.CurrentValue;
+                                    entry.PreviousBalance = sheet.PreviousValue;
                                 }
                             }
                             // Adds a line with "-" as description and no Value, carrying only the
@@ -338,7 +338,7 @@ WHERE ((debito_anterior - credito_anterior) + (debito_atual - credito_atual)) <>
                             }
                         }
 
-                        input.ReportProgress(71, $"enviado para hub 2");
+                        input.ReportProgress(71, "enviado para hub 2");
                         return register;
                     }
                 }
